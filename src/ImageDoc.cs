@@ -92,7 +92,7 @@ namespace TelvoMex {
                 using (Image img = Image.FromStream(ms)) {
                     if (sizes.Length > 1) img.SelectActiveFrame(FrameDimension.Page, frame);
                     if (turn != RotateFlipType.RotateNoneFlipNone) img.RotateFlip(turn);
-                    var o = new Bitmap(w, h, PixelFormat.Format32bppPArgb);
+                    var o = new Bitmap(w, h, PixelFormat.Format32bppArgb);
                     using (Graphics g = Graphics.FromImage(o))
                     using (var edges = new ImageAttributes()) {
                         g.InterpolationMode = InterpolationMode.HighQualityBicubic;

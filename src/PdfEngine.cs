@@ -108,7 +108,8 @@ namespace TelvoMex
      using (MemoryStream ms = new MemoryStream(bytes))
      using (Bitmap b = new Bitmap(ms))
      {
-       Bitmap o = new Bitmap(b.Width, b.Height, PixelFormat.Format32bppPArgb);
+       // 32bppArgb: Mono's libgdiplus crashes rotating a PArgb bitmap that has been drawn on
+       Bitmap o = new Bitmap(b.Width, b.Height, PixelFormat.Format32bppArgb);
        using (Graphics g = Graphics.FromImage(o))
        {
          g.CompositingMode = CompositingMode.SourceCopy;

@@ -17,6 +17,9 @@ namespace TelvoMex.Tests {
                     Color ink = b.GetPixel(100, 792 - 100), paper = b.GetPixel(300, 400);
                     Assert.True(ink.B > 200 && ink.R < 60, "the blue square: " + ink);
                     Assert.True(paper.R > 240 && paper.G > 240 && paper.B > 240, "white paper: " + paper);
+                    b.RotateFlip(RotateFlipType.Rotate90FlipNone);      // as the render queue turns a rotated page
+                    Assert.Equal(new Size(792, 612), b.Size);
+                    Assert.True(b.GetPixel(100, 100).B > 200, "the square turned to the top left");
                 }
             }
         }

@@ -14,7 +14,11 @@ namespace TelvoMex.Tests {
                 Assert.Equal(new SizeF(200, 300), v.PageSize(0));
                 Assert.Equal(100, v.ZoomPercent);                  // fits, never above 100 %
                 Assert.StartsWith("photo.jpg  (200 × 300)", f.Text);
-                using (Bitmap b = v.File.Render(0, 100)) Assert.Equal(new Size(100, 150), b.Size);
+                using (Bitmap b = v.File.Render(0, 100)) {
+                    Assert.Equal(new Size(100, 150), b.Size);
+                    b.RotateFlip(RotateFlipType.Rotate90FlipNone);      // Ctrl+R, as the render queue does it
+                    Assert.Equal(new Size(150, 100), b.Size);
+                }
             }
         }
 

@@ -212,22 +212,12 @@ namespace TelvoMex {
             string tmp = FileSafe.TempNear(dest);
             try {
                 if (png) bmp.Save(tmp, ImageFormat.Png);
-                else
-                    using (var ep = new EncoderParameters(1)) {
-                        ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 90L);
-                        bmp.Save(tmp, JpegCodec(), ep);
-                    }
+                else File.WriteAllBytes(tmp, PdfWriter.Jpeg(bmp, 90));
                 FileSafe.Replace(tmp, dest);
                 tmp = null;
             } finally {
                 FileSafe.TryDelete(tmp);
             }
-        }
-
-        static ImageCodecInfo JpegCodec() {
-            foreach (ImageCodecInfo c in ImageCodecInfo.GetImageEncoders())
-                if (c.FormatID == ImageFormat.Jpeg.Guid) return c;
-            throw new InvalidOperationException("No JPEG encoder is available.");
         }
     }
 }

@@ -131,7 +131,7 @@ namespace TelvoMex
             }
         }
 
-        static byte[] Jpeg(Bitmap b, long quality)
+        internal static byte[] Jpeg(Bitmap b, long quality)
         {
             ImageCodecInfo codec = null;
             foreach (ImageCodecInfo c in ImageCodecInfo.GetImageEncoders()) if (c.FormatID == ImageFormat.Jpeg.Guid) codec = c;

@@ -1108,7 +1108,7 @@ namespace TelvoMex
             }
             MessageBox.Show(this, "In the next window choose TelvoMex and tick \"Always use this app to open" +
                 " .pdf files\".", "TelvoMex");
-            Installer.AskDefault(view.File != null ? view.File.FilePath : null);
+            Installer.AskDefault(view.File != null && !ImageMode ? view.File.FilePath : null);
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)

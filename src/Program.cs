@@ -46,7 +46,8 @@ namespace TelvoMex {
                 var f = new MainForm(null);
                 Give(f, list);
                 Application.Run(f);
-                return;
+                if (!Prefs.KeepReady) return;
+                background = true;   // ticked while the window was open: stay on as the kept-ready program
             }
             ui = new Control();
             ui.CreateControl();
@@ -140,8 +141,8 @@ namespace TelvoMex {
                     MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;
             Installer.StopOthers();
             Installer.RemoveAll();
-            Installer.DeleteFolderAfterExit();
             Say(quiet, "TelvoMex has been removed.");
+            Installer.DeleteFolderAfterExit();
         }
 
         static void Say(bool quiet, string text) {

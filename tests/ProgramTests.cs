@@ -44,6 +44,36 @@ namespace TelvoMex.Tests {
         }
 
         [Fact]
+        public void KeepReadyTickedInAPlainStartKeepsThatProgramReadyOnceItsWindowCloses() {
+            string pdf = Make.Pdf(Path.Combine(Make.Dir(), "kept.pdf"), new Size(612, 792));
+            Process second = null;
+            Prefs.KeepReady = false;
+            using (var watch = new Timer { Interval = 50 }) {
+                watch.Tick += (s, e) => {
+                    var shown = Application.OpenForms.Count > 0 ? Application.OpenForms[0] as MainForm : null;
+                    if (Ui.Get<Control>(typeof(Program), "ui") == null) {
+                        if (shown == null || !shown.Visible) return;
+                        Prefs.KeepReady = true;                      // ticked in the ⋯ menu
+                        Ui.Key(shown, Keys.Control | Keys.W);
+                    } else if (second == null && Ui.Get<MainForm>(typeof(Program), "next") != null)
+                        second = Start("\"" + pdf + "\"", new List<string>());
+                    else if (second != null && shown != null && Settings.Recall(pdf) != null) {
+                        shown.Close();
+                        Application.ExitThread();
+                    }
+                };
+                watch.Start();
+                try { Run(); }
+                finally {
+                    Prefs.KeepReady = false;
+                    Ui.Get<Control>(typeof(Program), "ui")?.Dispose();   // ends its pipe server at the next start
+                    Ui.Pump(() => !(bool)Ui.Call(typeof(Program), "Hand", new List<string>()), "the pipe closed");
+                }
+            }
+            Assert.True(second != null && second.WaitForExit(20000), "a second start handed its PDF over and ended");
+        }
+
+        [Fact]
         public void InstallCopiesTheProgramAndWritesTheUninstallEntry() {
             try {
                 Run("/install", "/quiet");     // the shortcuts after these steps need COM, which Mono lacks

@@ -46,7 +46,8 @@ namespace TelvoMex.Tests {
         public static PageView View(MainForm f) { return Get<PageView>(f, "view"); }
 
         public static T Get<T>(object o, string field) {
-            return (T)o.GetType().GetField(field, Any).GetValue(o);
+            Type t = o as Type ?? o.GetType();
+            return (T)t.GetField(field, Any).GetValue(o is Type ? null : o);
         }
 
         public static object Call(object o, string method, params object[] args) {

@@ -82,11 +82,11 @@ namespace TelvoMex {
         }
 
         void StartWorker() {
-            if (worker != null && worker.IsAlive) return;
+            lock (gate) if (worker != null && worker.IsAlive) return;
             worker = new Thread(() => {
                 while (!disposed) {
                     string path;
-                    lock (gate) { if (todo.Count == 0) break; path = todo.Dequeue(); }
+                    lock (gate) { if (todo.Count == 0) { worker = null; break; } path = todo.Dequeue(); }
                     Bitmap bmp = null;
                     try {
                         var doc = ImageDoc.Open(path);
@@ -95,7 +95,7 @@ namespace TelvoMex {
                         bmp = doc.Render(0, Math.Max(1, (int)(px.Width * Math.Min(1, scale))));
                     } catch { }
                     string key = path;
-                    try { BeginInvoke((Action)(() => { if (bmp != null) { cache[key] = bmp; Invalidate(); } })); }
+                    try { BeginInvoke((Action)(() => { if (bmp != null) { Bitmap old; if (cache.TryGetValue(key, out old) && old != null) old.Dispose(); cache[key] = bmp; Invalidate(); } })); }
                     catch { if (bmp != null) bmp.Dispose(); break; }
                 }
             }) { IsBackground = true, Name = "sidebar thumbnails" };

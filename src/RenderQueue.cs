@@ -17,14 +17,14 @@ namespace TelvoMex
    private readonly AutoResetEvent wake = new AutoResetEvent(false);
    private RenderJob busy;                    // страница, которая рендерится сейчас: её не ставим в очередь повторно
    private List<RenderJob> todo = new List<RenderJob>();
-   private Action<RenderJob, Bitmap> bs;
+   private Action<RenderJob, Bitmap> done;
    private Thread thread;
    private volatile bool stopped;
 
    public event Action<RenderJob, Bitmap> Done
    {
-     add   { bs = (Action<RenderJob, Bitmap>)Delegate.Combine(bs, value); }
-     remove { bs = (Action<RenderJob, Bitmap>)Delegate.Remove(bs, value); }
+     add   { done += value; }
+     remove { done -= value; }
    }
 
    public void Want(List<RenderJob> jobs)
@@ -50,7 +50,7 @@ namespace TelvoMex
    public void Stop()
    {
      stopped = true;
-     bs = null;
+     done = null;
      lock (gate) todo = new List<RenderJob>();
      wake.Set();
    }
@@ -76,7 +76,7 @@ namespace TelvoMex
          else if (j.Rot == 3) r.RotateFlip(RotateFlipType.Rotate270FlipNone);
        }
        catch                { if (r != null) { r.Dispose(); r = null; } }
-       Action<RenderJob, Bitmap> b = bs;
+       Action<RenderJob, Bitmap> b = done;
        if (b != null) b(j, r);
        else if (r != null) r.Dispose();
        lock (gate) busy = null;

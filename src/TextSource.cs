@@ -28,20 +28,20 @@ namespace TelvoMex {
     /// </summary>
     static bool loadFailed;
 
-    [DllImport("pdfium.dll")] static extern void FPDF_InitLibrary();
-    [DllImport("pdfium.dll")] static extern IntPtr FPDF_LoadMemDocument64(IntPtr data, UIntPtr size, byte[] password);
+    [DllImport(Dll)] static extern void FPDF_InitLibrary();
+    [DllImport(Dll)] static extern IntPtr FPDF_LoadMemDocument64(IntPtr data, UIntPtr size, byte[] password);
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     static extern IntPtr LoadLibraryExW(string path, IntPtr file, uint flags);
-    [DllImport("pdfium.dll")] static extern void FPDF_CloseDocument(IntPtr doc);
-    [DllImport("pdfium.dll")] static extern int FPDF_GetPageCount(IntPtr doc);
-    [DllImport("pdfium.dll")] static extern IntPtr FPDF_LoadPage(IntPtr doc, int index);
-    [DllImport("pdfium.dll")] static extern void FPDF_ClosePage(IntPtr page);
-    [DllImport("pdfium.dll")] static extern IntPtr FPDFText_LoadPage(IntPtr page);
-    [DllImport("pdfium.dll")] static extern void FPDFText_ClosePage(IntPtr textPage);
-    [DllImport("pdfium.dll")] static extern int FPDFText_CountChars(IntPtr textPage);
-    [DllImport("pdfium.dll")] static extern uint FPDFText_GetUnicode(IntPtr textPage, int index);
-    [DllImport("pdfium.dll")] static extern int FPDFText_GetCharBox(IntPtr textPage, int index, out double left, out double right, out double bottom, out double top);
-    [DllImport("pdfium.dll")] static extern int FPDF_PageToDevice(IntPtr page, int startX, int startY, int sizeX, int sizeY, int rotate, double pageX, double pageY, out int deviceX, out int deviceY);
+    [DllImport(Dll)] static extern void FPDF_CloseDocument(IntPtr doc);
+    [DllImport(Dll)] static extern int FPDF_GetPageCount(IntPtr doc);
+    [DllImport(Dll)] static extern IntPtr FPDF_LoadPage(IntPtr doc, int index);
+    [DllImport(Dll)] static extern void FPDF_ClosePage(IntPtr page);
+    [DllImport(Dll)] static extern IntPtr FPDFText_LoadPage(IntPtr page);
+    [DllImport(Dll)] static extern void FPDFText_ClosePage(IntPtr textPage);
+    [DllImport(Dll)] static extern int FPDFText_CountChars(IntPtr textPage);
+    [DllImport(Dll)] static extern uint FPDFText_GetUnicode(IntPtr textPage, int index);
+    [DllImport(Dll)] static extern int FPDFText_GetCharBox(IntPtr textPage, int index, out double left, out double right, out double bottom, out double top);
+    [DllImport(Dll)] static extern int FPDF_PageToDevice(IntPtr page, int startX, int startY, int sizeX, int sizeY, int rotate, double pageX, double pageY, out int deviceX, out int deviceY);
 
     static bool LoadEngine() {
       if (inited) return true;
@@ -62,7 +62,7 @@ namespace TelvoMex {
     /// The file bytes stay pinned for the document's whole life because PDFium reads from this
     /// buffer rather than copying it.
     /// </summary>
-    System.Runtime.InteropServices.GCHandle pin;
+    GCHandle pin;
     byte[] data;
 
     public int PageCount { get; private set; }
@@ -73,7 +73,7 @@ namespace TelvoMex {
         s.data = File.ReadAllBytes(path);
         lock (gate) {
           if (!LoadEngine()) return null;
-          s.pin = System.Runtime.InteropServices.GCHandle.Alloc(s.data, System.Runtime.InteropServices.GCHandleType.Pinned);
+          s.pin = GCHandle.Alloc(s.data, GCHandleType.Pinned);
           // The password goes as null-terminated UTF-8; null or empty means no password.
           byte[] pw = string.IsNullOrEmpty(password) ? null : Encoding.UTF8.GetBytes(password + "\0");
           s.doc = FPDF_LoadMemDocument64(s.pin.AddrOfPinnedObject(), (UIntPtr)(ulong)s.data.Length, pw);

@@ -578,7 +578,7 @@ namespace TelvoMex {
             tw = r.Width; th = r.Height;
             long px = (long)tw * th;
             if (px > MaxPx) {
-                double k = Math.Sqrt(16000000.0 / px);
+                double k = Math.Sqrt((double)MaxPx / px);
                 tw = Math.Max(1, (int)(tw * k)); th = Math.Max(1, (int)(th * k));
             }
         }

@@ -115,7 +115,7 @@ namespace TelvoMex
 
             // Everything is rendered at its own pixel size (never upscaled) on a white base.
             Size sz = doc.PixelSize(frame);
-            if ((long)sz.Width * sz.Height > 64L << 22) throw new InvalidOperationException(Path.GetFileName(doc.FilePath) + " is too large (" + sz.Width + " × " + sz.Height + ").");
+            if ((long)sz.Width * sz.Height > MainForm.MaxEditPixels) throw new InvalidOperationException(Path.GetFileName(doc.FilePath) + " is too large (" + sz.Width + " × " + sz.Height + ").");
             using (Bitmap src = doc.Render(frame, sz.Width))
             using (Bitmap rgb = new Bitmap(src.Width, src.Height, PixelFormat.Format24bppRgb))
             {
@@ -155,21 +155,21 @@ namespace TelvoMex
                 {
                     // zlib header
                     ms.WriteByte(0x78); ms.WriteByte(0x9C);
-                    uint a = 1, sb = 0;
+                    uint s1 = 1, s2 = 0;
                     byte[] row = new byte[d.Stride];
-                    byte[] linexy = new byte[w * 3];
+                    byte[] line = new byte[w * 3];
                     using (var df = new DeflateStream(ms, CompressionMode.Compress, true))
                     {
                         for (int y = 0; y < h; y++)
                         {
                             Marshal.Copy(d.Scan0 + y * d.Stride, row, 0, w * 3);
-                            for (int x = 0; x < w; x++) { linexy[x * 3] = row[x * 3 + 2]; linexy[x * 3 + 1] = row[x * 3 + 1]; linexy[x * 3 + 2] = row[x * 3]; }
-                            df.Write(linexy, 0, linexy.Length);
-                            foreach (byte v in linexy) { a = (a + v) % 65521; sb = (sb + a) % 65521; }
+                            for (int x = 0; x < w; x++) { line[x * 3] = row[x * 3 + 2]; line[x * 3 + 1] = row[x * 3 + 1]; line[x * 3 + 2] = row[x * 3]; }
+                            df.Write(line, 0, line.Length);
+                            foreach (byte v in line) { s1 = (s1 + v) % 65521; s2 = (s2 + s1) % 65521; }
                         }
                     }
-                    uint ad = (sb << 16) | a;
-                    ms.WriteByte((byte)(ad >> 24)); ms.WriteByte((byte)(ad >> 16)); ms.WriteByte((byte)(ad >> 8)); ms.WriteByte((byte)ad);
+                    uint adler = (s2 << 16) | s1;
+                    ms.WriteByte((byte)(adler >> 24)); ms.WriteByte((byte)(adler >> 16)); ms.WriteByte((byte)(adler >> 8)); ms.WriteByte((byte)adler);
                     return ms.ToArray();
                 }
             }

@@ -347,7 +347,7 @@ namespace TelvoMex
             for (int tries = 0; tries < 5; tries++)
             {
                 try { Clipboard.SetText(t); break; }
-                catch { System.Threading.Thread.Sleep(60); }
+                catch { Thread.Sleep(60); }
             }
         }
 
@@ -438,14 +438,13 @@ namespace TelvoMex
             {
                 // The crop happens in the picture's own pixels: the chosen zoom only
                 // decided which part of the picture is in the box.
-                var r = d.PixelSize(0);
                 int rot = view.Rotation;
                 // Crop what is on screen: rotation and the picture's own size.
-                using (var src0 = d.Render(0, r.Width))
+                using (var src0 = d.Render(0, full.Width))
                 {
-                    if (rot == 1) src0.RotateFlip(System.Drawing.RotateFlipType.Rotate90FlipNone);
-                    else if (rot == 2) src0.RotateFlip(System.Drawing.RotateFlipType.Rotate180FlipNone);
-                    else if (rot == 3) src0.RotateFlip(System.Drawing.RotateFlipType.Rotate270FlipNone);
+                    if (rot == 1) src0.RotateFlip(RotateFlipType.Rotate90FlipNone);
+                    else if (rot == 2) src0.RotateFlip(RotateFlipType.Rotate180FlipNone);
+                    else if (rot == 3) src0.RotateFlip(RotateFlipType.Rotate270FlipNone);
                     var cf = view.CropFraction;
                     Rectangle px = Rectangle.FromLTRB(
                         (int)Math.Round(cf.Left * src0.Width), (int)Math.Round(cf.Top * src0.Height),
@@ -642,9 +641,9 @@ namespace TelvoMex
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
                 // A multi-select of pictures opens as one set.
                 var chosen = new List<string>(dlg.FileNames);
-                var pics2 = chosen.FindAll(ImageDoc.IsImagePath);
-                if (pics2.Count > 1) { pics2.Add(pics2[0]); pics2.RemoveAt(0); OpenSet(pics2); }
-                else OpenFile(pics2.Count == 1 ? pics2[0] : chosen[0], null);
+                var pictures = chosen.FindAll(ImageDoc.IsImagePath);
+                if (pictures.Count > 1) { pictures.Add(pictures[0]); pictures.RemoveAt(0); OpenSet(pictures); }
+                else OpenFile(pictures.Count == 1 ? pictures[0] : chosen[0], null);
             }
         }
 
@@ -915,7 +914,7 @@ namespace TelvoMex
                 {
                     BeginInvoke(new Action(() =>
                     {
-                        if (view.File == (IDoc)f) { view.SetText(t); textState = 2; }
+                        if (view.File == f) { view.SetText(t); textState = 2; }
                         else if (t != null) t.Close();
                     }));
                 }
@@ -1092,8 +1091,8 @@ namespace TelvoMex
                 MessageBox.Show(this, "Couldn't register TelvoMex:\n" + x.Message, "TelvoMex");
                 return;
             }
-            MessageBox.Show(this, "In the next window choose TelvoMex and tick \"Always use this app\"" +
-                "." + "\n\nWindows asks per picture type (this sets .jpg). For PNG and others use " +
+            MessageBox.Show(this, "In the next window choose TelvoMex and tick \"Always use this app\"." +
+                "\n\nWindows asks per picture type (this sets .jpg). For PNG and others use " +
                 "Settings → Apps → Default apps → Choose default apps by file type.", "TelvoMex");
             Installer.AskPictureDefault(ImageMode ? view.File.FilePath : null);
         }

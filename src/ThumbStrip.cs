@@ -43,8 +43,8 @@ namespace TelvoMex {
             BackColor = Bg;
             AutoScroll = true;
             font = new Font("Segoe UI", 8.5f); numFont = new Font("Segoe UI Semibold", 8.5f);
-            var miUp = new ToolStripMenuItem("Move up", null, (s, e) => { if (menuIndex > 0) Fire2(MoveItem, menuIndex, -1); });
-            var miDown = new ToolStripMenuItem("Move down", null, (s, e) => { if (menuIndex >= 0 && menuIndex < items.Count - 1) Fire2(MoveItem, menuIndex, 1); });
+            var miUp = new ToolStripMenuItem("Move up", null, (s, e) => { if (menuIndex > 0) Fire(MoveItem, menuIndex, -1); });
+            var miDown = new ToolStripMenuItem("Move down", null, (s, e) => { if (menuIndex >= 0 && menuIndex < items.Count - 1) Fire(MoveItem, menuIndex, 1); });
             var miRemove = new ToolStripMenuItem("Remove from this list", null, (s, e) => { if (menuIndex >= 0) { var h = RemoveItem; if (h != null) h(menuIndex); } });
             var miSave = new ToolStripMenuItem("Save all as PDF…", null, (s, e) => { var h = SaveAll; if (h != null) h(); });
             menu.Items.AddRange(new ToolStripItem[] { miUp, miDown, miRemove, new ToolStripSeparator(), miSave });
@@ -62,7 +62,7 @@ namespace TelvoMex {
             menu.Opening += (s, e) => { miUp.Enabled = menuIndex > 0; miDown.Enabled = menuIndex >= 0 && menuIndex < items.Count - 1; miRemove.Enabled = menuIndex >= 0 && items.Count > 1; };
         }
 
-        static void Fire2(Action<int, int> a, int x, int y) { if (a != null) a(x, y); }
+        static void Fire(Action<int, int> a, int x, int y) { if (a != null) a(x, y); }
 
         public void SetItems(List<string> list, int currentIndex) {
             items = new List<string>(list); current = currentIndex;
@@ -94,8 +94,7 @@ namespace TelvoMex {
                         double scale = Math.Min((double)thumb / px.Width, (double)thumb / px.Height);
                         bmp = doc.Render(0, Math.Max(1, (int)(px.Width * Math.Min(1, scale))));
                     } catch { }
-                    string key = path;
-                    try { BeginInvoke((Action)(() => { if (bmp != null) { Bitmap old; if (cache.TryGetValue(key, out old) && old != null) old.Dispose(); cache[key] = bmp; Invalidate(); } })); }
+                    try { BeginInvoke((Action)(() => { if (bmp != null) { Bitmap old; if (cache.TryGetValue(path, out old) && old != null) old.Dispose(); cache[path] = bmp; Invalidate(); } })); }
                     catch { if (bmp != null) bmp.Dispose(); break; }
                 }
             }) { IsBackground = true, Name = "sidebar thumbnails" };

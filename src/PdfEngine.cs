@@ -17,7 +17,7 @@ namespace TelvoMex
 {
  internal sealed class WrongPasswordException : Exception
  {
-   public WrongPasswordException() : base() { }
+   public WrongPasswordException() { }
  }
 
  internal sealed class PdfFile : IDoc
